@@ -66,12 +66,12 @@ namespace TopdeskServer
                         return;
                     }
                     string token = Guid.NewGuid().ToString("N");
-                    lock (tokens) tokens.Add(token);
+                    lock (tokens) tokens.Add($"TOKEN id=\"{token}\"");
                     write(response, 200, token);
                     return;
                 case "/tas/api/persons":
                     bool known;
-                    lock (tokens) known = tokens.Any(t => authorization == $"TOKEN id=\"{t}\"");
+                    lock (tokens) known = tokens.Contains(authorization);
                     if (!known)
                     {
                         response.StatusCode = 401;

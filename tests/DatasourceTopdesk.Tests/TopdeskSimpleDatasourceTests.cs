@@ -1,5 +1,4 @@
 using BravaLor.Datasources.RUS2015;
-using BravaLor.Datasources.RUS2015.Support;
 using BravaLor.Datasources.Topdesk.RUS2015;
 using Newtonsoft.Json.Linq;
 using System;
@@ -14,7 +13,7 @@ namespace DatasourceTopdesk.Tests
 {
     public class TopdeskSimpleDatasourceTests : IDisposable
     {
-        private readonly List<TopdeskServer.TopdeskServer> servers = new List<TopdeskServer.TopdeskServer>();
+        private TopdeskServer.TopdeskServer server;
         private readonly List<string> log = new List<string>();
 
         // Starts the TOPdesk stand-in on a free loopback port with the given persons; returns its base URL
@@ -24,9 +23,8 @@ namespace DatasourceTopdesk.Tests
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            var server = new TopdeskServer.TopdeskServer(port, "operator", "secret", new JArray(persons));
+            server = new TopdeskServer.TopdeskServer(port, "operator", "secret", new JArray(persons));
             server.Start();
-            servers.Add(server);
             return $"http://127.0.0.1:{port}/";
         }
 
@@ -49,7 +47,7 @@ namespace DatasourceTopdesk.Tests
 
         public void Dispose()
         {
-            servers.ForEach(s => s.Stop());
+            server?.Stop();
         }
 
         [Fact]

@@ -68,7 +68,7 @@ namespace BravaLor.Datasources.Topdesk.RUS2015
         {
             List<DatasourceField> fields = new List<DatasourceField>();
             fields.Add(new DatasourceField { Identifier = "Identifier", FieldLabel = "Identifier", FieldType = DatasourceFieldType.String });
-            fields.Add(new DatasourceField { Identifier = "DisplayName", FieldLabel = "DisplayName", FieldType = DatasourceFieldType.Integer });
+            fields.Add(new DatasourceField { Identifier = "DisplayName", FieldLabel = "DisplayName", FieldType = DatasourceFieldType.String });
             fields.Add(new DatasourceField { Identifier = "PhoneNumber", FieldLabel = "PhoneNumber", FieldType = DatasourceFieldType.Phone });
             fields.Add(new DatasourceField { Identifier = "PhoneLabel", FieldLabel = "PhoneLabel", FieldType = DatasourceFieldType.String });
             fields.Add(new DatasourceField { Identifier = "Type", FieldLabel = "Type", FieldType = DatasourceFieldType.String });

@@ -9,7 +9,6 @@ namespace BravaLor.Datasources.RUS2015
     public enum DatasourceFieldType
     {
         String,
-        Integer,
         Phone,
         URL
     }

@@ -70,7 +70,7 @@ namespace DatasourceTopdesk.Tests
             Assert.Equal(new[]
             {
                 ("Identifier", "Identifier", DatasourceFieldType.String),
-                ("DisplayName", "DisplayName", DatasourceFieldType.Integer),
+                ("DisplayName", "DisplayName", DatasourceFieldType.String),
                 ("PhoneNumber", "PhoneNumber", DatasourceFieldType.Phone),
                 ("PhoneLabel", "PhoneLabel", DatasourceFieldType.String),
                 ("Type", "Type", DatasourceFieldType.String),

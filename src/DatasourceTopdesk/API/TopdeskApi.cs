@@ -73,7 +73,7 @@ namespace BravaLor.Datasources.Topdesk.RUS2015.API
                 request.Accept = "text/html";
 
                 // Response is expected as a stream of json data
-                using (StreamReader reader = new StreamReader(((HttpWebResponse) request.GetResponse()).GetResponseStream()))
+                using (StreamReader reader = new StreamReader(request.GetResponse().GetResponseStream()))
                 {
                     var responseText = reader.ReadToEnd();
                     base.fireLog(DatasourceLogLevel.DEBUG, "Received operator token from json API");

@@ -118,13 +118,13 @@ namespace BravaLor.Datasources.Topdesk.RUS2015.API
         {
             if (endpoint != null)
             {
-                int downloadSpeed = Portion;
-                if (downloadSpeed > constApiPageLimit)
-                    downloadSpeed = constApiPageLimit;
+                int pageSize = Portion;
+                if (pageSize > constApiPageLimit)
+                    pageSize = constApiPageLimit;
 
                 while((unprocessedData.Count() < Portion) && !finishedDownloading)
                 {
-                    var request = apiEndpointRequest(skip, downloadSpeed);
+                    var request = apiEndpointRequest(skip, pageSize);
                     var response = request.GetResponse() as HttpWebResponse;
                     switch (response.StatusCode) //200, 206, 204
                     {
@@ -139,7 +139,7 @@ namespace BravaLor.Datasources.Topdesk.RUS2015.API
                             unprocessedData.AddRange(processApiResponse(response));
                             break;
                     }
-                    skip += downloadSpeed;
+                    skip += pageSize;
                 }
 
                 // take no more records than requested or available.
